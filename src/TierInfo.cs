@@ -10,7 +10,7 @@ namespace CommandQueue
         /// <summary>
         /// Fixed names for built-in tiers. Any other tier falls back to its ItemTierDef name.
         /// </summary>
-        private static readonly Dictionary<ItemTier, string> displayNameOverrides = new Dictionary<ItemTier, string>
+        internal static readonly Dictionary<ItemTier, string> displayNameOverrides = new Dictionary<ItemTier, string>
         {
             { ItemTier.Tier1, "White" },
             { ItemTier.Tier2, "Green" },

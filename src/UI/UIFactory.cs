@@ -383,14 +383,14 @@ namespace CommandQueue.UI
             return content;
         }
 
-        public static void SetTooltip(GameObject target, string title, string body, Color titleColor)
+        public static void SetTooltip(GameObject target, string title, string body, Color? titleColor = null)
         {
             // An existing provider is reused, so calling this again only updates the text.
             if (!target.TryGetComponent<TooltipProvider>(out var tooltip))
                 tooltip = target.AddComponent<TooltipProvider>();
             tooltip.overrideTitleText = title;
             tooltip.overrideBodyText = body;
-            tooltip.titleColor = titleColor;
+            tooltip.titleColor = titleColor ?? Color.white;
             tooltip.bodyColor = SubtleTextColor;
             tooltip.enabled = true;
         }
