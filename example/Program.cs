@@ -1,5 +1,5 @@
 // The start: does the host's part around the plug-in (BepInEx's loader, the game, the player's keys and
-// clicks) and reads the player's actions from standard input, one a line, stepping a frame after each.
+// clicks) and reads the player's actions from standard input, one a line, stepping two frames after each.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -80,6 +80,8 @@ namespace Example
                     output.WriteLine($"unknown: {line}");
                     break;
             }
+            // Two frames: what the UI starts in one frame, such as a page re-applied on opening, ends in the next.
+            Host.Step();
             Host.Step();
         }
 

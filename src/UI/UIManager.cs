@@ -437,6 +437,7 @@ namespace CommandQueue.UI
 
         private void OnDisable()
         {
+            UpdatePause();
             pausedByUs = false;
         }
 
