@@ -55,7 +55,6 @@ namespace RoR2.UI
             image.sprite = PickupCatalog.GetPickupDef(PickupCatalog.FindPickupIndex(itemIndex))?.iconSprite;
             stackText.text = count > 1 ? $"x{count}" : "";
             tooltipProvider.titleToken = itemDef ? itemDef.nameToken : null;
-            tooltipProvider.bodyToken = itemDef ? itemDef.descriptionToken : null;
         }
     }
 
@@ -78,7 +77,7 @@ namespace RoR2.UI
 
     public class TooltipProvider : MonoBehaviour
     {
-        public string titleToken, bodyToken, overrideTitleText, overrideBodyText;
+        public string titleToken, overrideTitleText, overrideBodyText;
         public Color titleColor = Color.white, bodyColor = Color.white;
         public bool removeTooltipOnDeselect = true, AllowTooltipOnNavigationSelect;
 

@@ -65,7 +65,7 @@ namespace UnityEngine.UI
 
     public struct Navigation
     {
-        public enum Mode { None, Automatic }
+        public enum Mode { None }
 
         public Mode mode;
     }
@@ -96,7 +96,7 @@ namespace UnityEngine.UI
 
     public class Scrollbar : Selectable
     {
-        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
+        public enum Direction { BottomToTop }
 
         public Direction direction;
         public RectTransform handleRect;
@@ -104,9 +104,9 @@ namespace UnityEngine.UI
 
     public class ScrollRect : MonoBehaviour
     {
-        public enum MovementType { Unrestricted, Elastic, Clamped }
+        public enum MovementType { Elastic, Clamped }
 
-        public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
+        public enum ScrollbarVisibility { Permanent, AutoHideAndExpandViewport }
 
         public bool horizontal = true, vertical = true, inertia = true;
         public MovementType movementType;
@@ -118,7 +118,7 @@ namespace UnityEngine.UI
 
     public class ContentSizeFitter : MonoBehaviour
     {
-        public enum FitMode { Unconstrained, MinSize, PreferredSize }
+        public enum FitMode { Unconstrained, PreferredSize }
 
         public FitMode verticalFit;
     }
@@ -174,11 +174,11 @@ namespace UnityEngine.UI
 
     public class GridLayoutGroup : LayoutGroup
     {
-        public enum Corner { UpperLeft, UpperRight, LowerLeft, LowerRight }
+        public enum Corner { UpperLeft }
 
-        public enum Axis { Horizontal, Vertical }
+        public enum Axis { Horizontal }
 
-        public enum Constraint { Flexible, FixedColumnCount, FixedRowCount }
+        public enum Constraint { Flexible, FixedColumnCount }
 
         public Vector2 cellSize = new Vector2(100f, 100f);
         public Corner startCorner;

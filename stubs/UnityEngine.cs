@@ -22,7 +22,6 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object other) => other is Object o ? this == o : other == null && !this;
         public override int GetHashCode() => base.GetHashCode();
-        public override string ToString() => name;
 
         public static GameObject Instantiate(GameObject original, Transform parent, bool worldPositionStays = false) =>
             Engine.Clone(original, parent);
@@ -316,7 +315,6 @@ namespace UnityEngine
         public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
         public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
         public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
-        public override string ToString() => $"({x}, {y})";
     }
 
     public struct Vector3
@@ -420,7 +418,7 @@ namespace UnityEngine
         }
     }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter }
+    public enum TextAnchor { UpperLeft, MiddleCenter }
 
     public enum KeyCode { Tab, LeftControl, RightControl }
 
@@ -435,7 +433,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.Error.WriteLine($"[Info] {message}");
         public static void LogWarning(object message) => Console.Error.WriteLine($"[Warning] {message}");
         public static void LogError(object message) => Console.Error.WriteLine($"[Error] {message}");
     }
