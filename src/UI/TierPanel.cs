@@ -23,7 +23,7 @@ namespace CommandQueue.UI {
     /// </summary>
     private const int CtrlClickCount = 10;
 
-    private const ItemTier HexTier = (ItemTier)13;
+    private const ItemTier HexTier = ItemTier.BLACK;
     private const ItemTag HexExcludedTag = (ItemTag)9;
 
     /// <summary>
