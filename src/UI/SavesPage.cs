@@ -51,7 +51,7 @@ namespace CommandQueue.UI {
 
       RectTransform header = CreateRow(root, "Header");
       nameInput = UIFactory.CreateInputField(
-        header, "Save name...", 40, FontSize);
+        header, "Save name...", SaveManager.MaxNameLength, FontSize);
       PlaceLeft(nameInput.GetComponent<RectTransform>());
       saveButton = CreateButton(
         header, "Save current queue", HandleSaveClicked);
