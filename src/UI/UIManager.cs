@@ -466,14 +466,14 @@ namespace CommandQueue.UI
 
         private UIFactory.ButtonWrapper CreateTopButton(RectTransform origTransform, string text, float xMin, float xMax, Page page)
         {
-            var centered = UIFactory.CreateButton(
+            var button = UIFactory.CreateButton(
                 origTransform,
                 text,
                 () => ShowPage(page));
-            UIFactory.SetAnchors(centered.rectTransform, xMin, TopBarStart, xMax, 1);
-            IgnoreScoreboardLayout(centered.rectTransform);
-            topButtons.Add(centered.gameObject);
-            return centered;
+            UIFactory.SetAnchors(button.rectTransform, xMin, TopBarStart, xMax, 1);
+            IgnoreScoreboardLayout(button.rectTransform);
+            topButtons.Add(button.gameObject);
+            return button;
         }
     }
 }
